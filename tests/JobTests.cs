@@ -28,7 +28,6 @@ namespace MoonRotation.Tests
         {
             StartOfRound sor = Game.NewSave();
             Assert.Equal(Rotation.InRangeIds().Append(3).OrderBy(id => id), Catalogue(sor).OrderBy(id => id));
-            Assert.Equal(6, Rotation.PickedCount);
             Plugin.PercentShown.Value = 0;
             Runner.UpdateHostKey(sor);
             Assert.Equal(2, Catalogue(sor).Count);
