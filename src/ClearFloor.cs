@@ -32,7 +32,7 @@ namespace MoonRotation
     {
         internal static bool IsClear(int type)
         {
-            return type == -1;
+            return type == (int)LevelWeatherType.None;
         }
 
         internal static string Numberless(string planetName)

@@ -177,7 +177,7 @@ namespace MoonRotation
                         Weather = WeatherName(type),
                         Clear = ClearFloor.IsClear(type),
                         CanBeClear = CanBeNone(level),
-                        Forced = level.overrideWeather && (int)level.overrideWeatherType != -1,
+                        Forced = level.overrideWeather && level.overrideWeatherType != LevelWeatherType.None,
                         Locked = level == sor.currentLevel || level.levelID == sor.currentLevelID,
                     });
                 }
@@ -195,10 +195,9 @@ namespace MoonRotation
                 foreach (FloorMoon moon in plan.ToClear)
                 {
                     SelectableLevel level = levels[moon.Id];
-                    // -1 is the None weather, as WeatherName also treats it. Weathers are read
-                    // again afterwards because the call may leave a moon unchanged, and only
-                    // confirmed moons count as cleared.
-                    _changeWeather.Invoke(null, new object[] { level, (LevelWeatherType)(-1) });
+                    // Weathers are read again afterwards because the call may leave a moon
+                    // unchanged, and only confirmed moons count as cleared.
+                    _changeWeather.Invoke(null, new object[] { level, LevelWeatherType.None });
                     if (ClearFloor.IsClear(WeatherOf(_currentWeathers.GetValue(null), level)))
                     {
                         done.Add(moon);
@@ -242,7 +241,7 @@ namespace MoonRotation
         {
             try
             {
-                if (type == -1)
+                if (type == (int)LevelWeatherType.None)
                 {
                     return "None";
                 }
@@ -288,7 +287,7 @@ namespace MoonRotation
                 foreach (object weather in weathers)
                 {
                     IDictionary w = weather == null ? null : _wWeatherWeights.GetValue(weather, null) as IDictionary;
-                    if (w != null && w.Contains((LevelWeatherType)(-1)) && (int)w[(LevelWeatherType)(-1)] > 0)
+                    if (w != null && w.Contains(LevelWeatherType.None) && (int)w[LevelWeatherType.None] > 0)
                     {
                         return true;
                     }
