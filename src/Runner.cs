@@ -316,17 +316,16 @@ namespace MoonRotation
         {
             try
             {
-                if (!__result || !Rotation.Active || (__0 != null ? __0.result : null) == null)
+                if (!__result || !Rotation.Active || __0 == null || __0.result == null)
                 {
                     return;
                 }
-                CompatibleNoun accept = __0;
-                int id = accept.result.displayPlanetInfo;
-                if (id < 0 && accept.result.terminalOptions != null)
+                int id = __0.result.displayPlanetInfo;
+                if (id < 0 && __0.result.terminalOptions != null)
                 {
-                    foreach (CompatibleNoun opt in accept.result.terminalOptions)
+                    foreach (CompatibleNoun opt in __0.result.terminalOptions)
                     {
-                        if ((opt != null ? opt.result : null) != null && opt.result.buyRerouteToMoon >= 0)
+                        if (opt != null && opt.result != null && opt.result.buyRerouteToMoon >= 0)
                         {
                             id = opt.result.buyRerouteToMoon;
                             break;
