@@ -286,8 +286,8 @@ namespace MoonRotation
                 }
                 foreach (object weather in weathers)
                 {
-                    IDictionary w = weather == null ? null : _wWeatherWeights.GetValue(weather, null) as IDictionary;
-                    if (w != null && w.Contains(LevelWeatherType.None) && (int)w[LevelWeatherType.None] > 0)
+                    IDictionary weatherWeights = weather == null ? null : _wWeatherWeights.GetValue(weather, null) as IDictionary;
+                    if (weatherWeights != null && weatherWeights.Contains(LevelWeatherType.None) && (int)weatherWeights[LevelWeatherType.None] > 0)
                     {
                         return true;
                     }
